@@ -51,9 +51,7 @@ namespace EVVANEX
 
                     foreach (String name in Database._getLogs(serialNum))
                     {
-                        // The log id is written without encoding, so it only round-trips if it
-                        // contains no quote, ampersand or angle bracket.
-                        sb.Append("<log id=\"" + name + "\">");
+                        sb.Append("<log id=\"" + EncodeXMLValue(name) + "\">");
 
                         foreach (UInt32 pageIndex in Database._getLogsPages(serialNum, name))
                         {
@@ -146,7 +144,7 @@ namespace EVVANEX
                         case Microsoft.Win32.RegistryValueKind.String:
                         case Microsoft.Win32.RegistryValueKind.ExpandString:
                             {
-                                data.Append(EncodeXMLValue(regKey.GetValue(name) as String));
+                                data.Append(EncodeXMLValue(regKey.GetValue(name, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames) as String));
                             }
                             break;
                         case Microsoft.Win32.RegistryValueKind.DWord:
