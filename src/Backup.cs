@@ -127,9 +127,14 @@ namespace EVVANEX
         {
             StringBuilder returnVal = new StringBuilder();
 
-            // OpenSubKey returns null when the key does not exist, and the loops below then throw.
             using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(key))
             {
+                // OpenSubKey returns null when the key does not exist; there is then nothing to export.
+                if (regKey == null)
+                {
+                    return returnVal;
+                }
+
                 returnVal.Append("<key name=\"" + EncodeXMLValue(System.IO.Path.GetFileName(key)) + "\">");
 
                 foreach (String name in regKey.GetValueNames())
@@ -192,8 +197,7 @@ namespace EVVANEX
                         default:
                             {
                                 // Other kinds store only the .NET type name, not the data;
-                                // ProcessKey has no case for them and passes null data to
-                                // SetValue.
+                                // ProcessKey has no case for them and skips them.
                                 data.Append(regKey.GetValue(name).GetType().ToString());
                             }
                             break;
@@ -487,8 +491,12 @@ namespace EVVANEX
                                     break;
                             }
 
-                            // Unknown or unhandled kinds leave data null when it reaches SetValue.
-                            key.SetValue(name, data, kind);
+                            // Unknown or unhandled kinds leave data null, which SetValue would
+                            // throw on; such a value is skipped so the rest is still restored.
+                            if (data != null)
+                            {
+                                key.SetValue(name, data, kind);
+                            }
                         }
                     }
                 }

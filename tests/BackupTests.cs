@@ -48,6 +48,8 @@ namespace EVVANEX.Tests
         [Fact]
         public void BacksUpSettingsKeyWithEveryKindAndSubkey()
         {
+            Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\"?><root><settings></settings></root>", backup.DatabaseToString(true, false));
+
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Key))
             {
                 key.SetValue("S", "a&b", RegistryValueKind.String);
