@@ -399,7 +399,7 @@ namespace EVVANEX
         /// </summary>
         private static int GetHexVal(char hex)
         {
-            int val = (int)hex;
+            int val = hex;
             return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
         }
 
