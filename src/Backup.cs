@@ -178,19 +178,15 @@ namespace EVVANEX
 
                                 if (val != null)
                                 {
-                                    StringBuilder str = new StringBuilder();
-
                                     // Each string of a multi-string is its own line element, so
                                     // strings containing separators still round-trip as separate
                                     // entries.
                                     foreach (String line in val)
                                     {
-                                        str.Append("<line>");
-                                        str.Append(EncodeXMLValue(line));
-                                        str.Append("</line>");
+                                        data.Append("<line>");
+                                        data.Append(EncodeXMLValue(line));
+                                        data.Append("</line>");
                                     }
-
-                                    data.Append(str.ToString());
                                 }
                             }
                             break;
